@@ -68,8 +68,8 @@ internal static class Play
     internal static (HeavyCargo cargo, PlayerControllerB remote) PairLift(this Game.World w)
     {
         var c = w.SpawnSafe();
-        w.Me.transform.position = c.StandPoint(0);
-        var remote = w.Join(RemoteId, 1, c.StandPoint(1));
+        w.Me.transform.position = Floor(c.StandPoint(0));
+        var remote = w.Join(RemoteId, 1, Floor(c.StandPoint(1)));
         c.InteractItem();
         w.From(RemoteId, Net.LiftReq, c.NetworkObjectId, (byte)1);
         return (c, remote);
@@ -90,6 +90,15 @@ internal static class Play
             w.From(RemoteId, Net.State, c.NetworkObjectId, b(t), (b(t) - was) * 60f, flags, (ushort)50);
             StandIn.Frame();
         }
+    }
+
+    internal static Vector3 Floor(Vector3 v) => new(v.x, 0f, v.z);
+
+    // The remote carrier stays put beside the host, reporting as its client would.
+    internal static void Hold(this Game.World w, HeavyCargo c, PlayerControllerB remote, float seconds, byte flags = 2)
+    {
+        Vector3 a = w.Me.transform.position, b = remote.transform.position;
+        w.Walk(c, remote, seconds, _ => a, _ => b, flags);
     }
 
     internal static float Tilt(HeavyCargo c) => Carry.Active.TryGetValue(c.NetworkObjectId, out var hc) ? hc.Tilt : -1f;
