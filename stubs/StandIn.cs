@@ -1,5 +1,5 @@
 // Stand-in calls that let the example and the tests act as the engine: Frame advances time and runs
-// every live behaviour's messages; Reset empties the world between runs.
+// every live behaviour's messages; Reset empties the world between runs (time goes on, as it does).
 using System.Linq;
 using BepInEx.Bootstrap;
 using UnityEngine;
@@ -36,7 +36,6 @@ public static class StandIn
     {
         foreach (var go in Object.Live.OfType<GameObject>().Where(g => g.transform.parent is null).ToList()) Object.Destroy(go);
         Object.Live.Clear();
-        Time.time = Time.deltaTime = Time.realtimeSinceStartup = 0f;
         Screen.width = 1920;
         Screen.height = 1080;
         UnityEngine.Random.Rng = new System.Random(1);
