@@ -63,17 +63,14 @@ namespace BepInEx.Configuration
         public string Key { get; }
     }
 
-    public abstract class ConfigEntryBase
+    public class ConfigEntryBase
     {
         public ConfigDefinition Definition { get; init; }
-        public string Description { get; init; }
-        public abstract object BoxedValue { get; set; }
     }
 
     public class ConfigEntry<T> : ConfigEntryBase
     {
         public T Value { get; set; }
-        public override object BoxedValue { get => Value; set => Value = (T)value; }
     }
 
     public class ConfigFile
@@ -82,7 +79,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var e = new ConfigEntry<T> { Definition = new ConfigDefinition(section, key), Description = description, Value = defaultValue };
+            var e = new ConfigEntry<T> { Definition = new ConfigDefinition(section, key), Value = defaultValue };
             Entries.Add(e);
             return e;
         }

@@ -12,32 +12,26 @@ namespace ModMenu
     {
         public class Entry
         {
-            public string Category, Name, Description;
+            public string Category, Name;
             public Func<string> OnClick, Disabled;
-            public bool MasterOnly, LivePreview, Tuning;
-            public Func<bool> Getter;
+            public bool MasterOnly;
             public Func<bool, string> Setter;
             public ConfigEntryBase Setting;
         }
 
         public static readonly List<Entry> Entries = new();   // stand-in: what was registered
-        private static bool _tuning;
 
         public static void Button(string category, string name, Func<string> onClick, bool deferred = false, bool masterOnly = false, Func<string> disabled = null, string description = null) =>
-            Entries.Add(new Entry { Category = category, Name = name, OnClick = onClick, MasterOnly = masterOnly, Disabled = disabled, Description = description, Tuning = _tuning });
+            Entries.Add(new Entry { Category = category, Name = name, OnClick = onClick, MasterOnly = masterOnly, Disabled = disabled });
 
         public static void Toggle(string category, string name, Func<bool> getter, Func<bool, string> setter, string description = null) =>
-            Entries.Add(new Entry { Category = category, Name = name, Getter = getter, Setter = setter, Description = description, Tuning = _tuning });
+            Entries.Add(new Entry { Category = category, Name = name, Setter = setter });
 
         public static void Setting(string category, ConfigEntryBase entry, string label = null, bool livePreview = false, string description = null) =>
-            Entries.Add(new Entry { Category = category, Name = label ?? entry.Definition.Key, Setting = entry, LivePreview = livePreview, Description = description, Tuning = _tuning });
+            Entries.Add(new Entry { Category = category, Name = label ?? entry.Definition.Key, Setting = entry });
 
-        // Entries added inside build go on the advanced (tuning) page.
-        public static void Tuning(Action build)
-        {
-            _tuning = true;
-            try { build(); } finally { _tuning = false; }
-        }
+        // The settings that build adds go on the advanced page.
+        public static void Tuning(Action build) => build();
 
         // Stand-in: a player presses a button; the answer is the disabled reason or onClick's text.
         public static string Press(string category, string name)

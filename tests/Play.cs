@@ -65,11 +65,12 @@ internal static class Play
     internal static FastBufferReader Read(this CustomMessagingManager.Message m) => new(m.Bytes, Unity.Collections.Allocator.Temp);
 
     // The host at the back handle and the remote player at the front one lift the safe together.
-    internal static (HeavyCargo cargo, PlayerControllerB remote) PairLift(this Game.World w)
+    internal static (HeavyCargo cargo, PlayerControllerB remote) PairLift(this Game.World w, HeavyCargo c = null)
     {
-        var c = w.SpawnSafe();
+        c ??= w.SpawnSafe();
         w.Me.transform.position = Floor(c.StandPoint(0));
-        var remote = w.Join(RemoteId, 1, Floor(c.StandPoint(1)));
+        var remote = w.Players[1].isPlayerControlled ? w.Players[1] : w.Join(RemoteId, 1, default);
+        remote.transform.position = Floor(c.StandPoint(1));
         c.InteractItem();
         w.From(RemoteId, Net.LiftReq, c.NetworkObjectId, (byte)1);
         return (c, remote);
