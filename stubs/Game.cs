@@ -38,7 +38,7 @@ public class GrabbableObject : NetworkBehaviour
     public Item itemProperties;
     public int scrapValue;
     public Transform radarIcon;
-    public bool isInShipRoom, isInElevator, isInFactory = true;
+    public bool isInShipRoom, isInElevator, isInFactory;
     // At rest until a fall is set up.
     public Vector3 startFallingPosition, targetFloorPosition;
     public int floorYRot;
