@@ -54,27 +54,21 @@ namespace UnityEngine
             Live.Remove(obj);
         }
 
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            if (original is GameObject go) return (T)(Object)Clone(go, null);
-            if (original is Component c) return (T)(Object)Clone(c.gameObject, null).components[c.gameObject.components.IndexOf(c)];
-            throw new NotSupportedException("stand-in: only GameObjects and components are cloned");
-        }
+        public static T Instantiate<T>(T original) where T : Object => (T)(Object)Clone((GameObject)(Object)original);
 
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
         {
-            var go = Clone(original, null);
+            var go = Clone(original);
             go.transform.position = position;
             go.transform.rotation = rotation;
             return go;
         }
 
         // Copies the tree with every component's fields; references into the tree point at the copy.
-        private static GameObject Clone(GameObject original, Transform parent)
+        private static GameObject Clone(GameObject original)
         {
             var map = new Dictionary<Object, Object>();
             var copy = CopyTree(original, map);
-            if (parent != null) copy.transform.SetParent(parent, false);
             foreach (var (from, to) in map.Where(kv => kv.Key is Component and not Transform).Select(kv => (kv.Key, kv.Value)).ToList())
                 for (var t = from.GetType(); t != typeof(Object); t = t.BaseType)
                     foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
@@ -145,7 +139,6 @@ namespace UnityEngine
         public int layer;
         public Transform transform { get; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
