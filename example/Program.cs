@@ -20,7 +20,7 @@ public static class Game
         public StartOfRound Round;
         public RoundManager Rounds;
         public PlayerControllerB[] Players;
-        public PlayerControllerB Me => Players[0];
+        public PlayerControllerB Me;   // the local player
     }
 
     // The game as far as a round needs it, hosted by player 0, or joined as a client when host is false.
@@ -54,7 +54,7 @@ public static class Game
         int mine = host ? 0 : 1;
         w.Players[mine].isPlayerControlled = true;
         w.Players[mine].actualClientId = w.Network.LocalClientId;
-        gnm.localPlayerController = w.Players[mine];
+        gnm.localPlayerController = w.Me = w.Players[mine];
 
         w.Round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
         w.Round.allPlayerScripts = w.Players;

@@ -11,14 +11,9 @@ public class ClientTests
     public void AClientAppliesTheHostsMessagesAndReportsWhileCarrying()
     {
         var w = Play.Start(host: false);
-        var me = w.Players[1];
-        var host = w.Players[0];
-        host.isPlayerControlled = true;
-        var c = Object.Instantiate(Registry.SafePrefab, new Vector3(0f, 0.3f, 2.5f), Quaternion.LookRotation(Vector3.right)).GetComponent<HeavyCargo>();
-        c.NetworkObject.Spawn();
+        var (me, host) = (w.Me, w.Players[0]);
+        var c = w.ClientBesideSafe();
         ulong id = c.NetworkObjectId;
-        me.transform.position = Play.Floor(c.StandPoint(1));
-        host.transform.position = Play.Floor(c.StandPoint(0));
 
         w.From(0, Net.Slam, id, 1);
         Assert.True(Play.Logged("Too heavy to lift alone"));

@@ -10,6 +10,7 @@ using ModMenu;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -63,6 +64,18 @@ internal static class Play
         w.Network.CustomMessagingManager.Outbox.Where(m => m.Name == message).ToList();
 
     internal static FastBufferReader Read(this CustomMessagingManager.Message m) => new(m.Bytes, Unity.Collections.Allocator.Temp);
+
+    // On a client: the host's safe as it arrives here, the local player at its front handle and the
+    // host at its back one.
+    internal static HeavyCargo ClientBesideSafe(this Game.World w)
+    {
+        var c = Object.Instantiate(Registry.SafePrefab, new Vector3(0f, 0.3f, 2.5f), Quaternion.LookRotation(Vector3.right)).GetComponent<HeavyCargo>();
+        c.NetworkObject.Spawn();
+        w.Players[0].isPlayerControlled = true;
+        w.Players[0].transform.position = Floor(c.StandPoint(0));
+        w.Me.transform.position = Floor(c.StandPoint(1));
+        return c;
+    }
 
     // The host at the back handle and the remote player at the front one lift the safe together.
     internal static (HeavyCargo cargo, PlayerControllerB remote) PairLift(this Game.World w, HeavyCargo c = null)

@@ -247,15 +247,11 @@ public class RulesTests
     public void AClientsMessagesReadBackAsWritten()
     {
         var w = Play.Start(host: false);
-        var me = w.Players[1];
-        w.Players[0].isPlayerControlled = true;
-        var c = UnityEngine.Object.Instantiate(Registry.SafePrefab, new Vector3(0f, 0.3f, 2.5f), Quaternion.LookRotation(Vector3.right)).GetComponent<HeavyCargo>();
-        c.NetworkObject.Spawn();
+        var me = w.Me;
+        var c = w.ClientBesideSafe();
         ulong id = c.NetworkObjectId;
         var desk = PlaceTests.Desk(w);
         var door = PlaceTests.Door(new Vector3(0f, 0f, 4.5f), true, PlaceTests.Door(new Vector3(50f, 0f, 50f), false));
-        me.transform.position = Play.Floor(c.StandPoint(1));
-        w.Players[0].transform.position = Play.Floor(c.StandPoint(0));
         ulong Id(string message) { var r = w.Sent(message).Last().Read(); r.ReadValueSafe(out ulong x); return x; }
 
         c.InteractItem();
