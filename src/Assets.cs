@@ -16,6 +16,8 @@ namespace HeavyScrap;
 internal static class Assets
 {
     private static AssetBundle? _bundle;
+    /// <summary>The engine reads the bundle from this stream whenever an asset is loaded, so it stays open.</summary>
+    private static Stream? _bundleStream;
     /// <summary>
     /// This is set before any work starts, so a load that fails part way is never retried.
     /// </summary>
@@ -30,11 +32,9 @@ internal static class Assets
         _loaded = true;
         try
         {
-            using (var s = Res("heavyscrap"))
-            {
-                _bundle = s != null ? AssetBundle.LoadFromStream(s) : null;
-                if (_bundle == null) Plugin.Log.LogError("HeavyScrap: the embedded bundle is missing; using grey boxes.");
-            }
+            _bundleStream = Res("heavyscrap");
+            _bundle = _bundleStream != null ? AssetBundle.LoadFromStream(_bundleStream) : null;
+            if (_bundle == null) Plugin.Log.LogError("HeavyScrap: the embedded bundle is missing; using grey boxes.");
 
             // "<word>[_<variant>].wav"
             foreach (var n in Assembly.GetExecutingAssembly().GetManifestResourceNames())
