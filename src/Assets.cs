@@ -90,7 +90,8 @@ internal static class Wav
                     // Skips any fmt bytes past the standard 16, such as an extension block.
                     r.ReadInt16(); bits = r.ReadInt16(); if (size > 16) r.ReadBytes(size - 16); }
                 else if (id == "data") { pcm = r.ReadBytes(size); break; }
-                else r.ReadBytes(size);
+                // A chunk of odd size is followed by one pad byte.
+                else r.ReadBytes(size + (size & 1));
             }
             if (pcm == null || bits != 16) { Plugin.Log.LogError("HeavyScrap: sound " + name + " isn't 16-bit PCM."); return null; }
             var n = pcm.Length / 2;
