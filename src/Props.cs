@@ -26,9 +26,8 @@ internal static class MenuHooks
     [MethodImpl(MethodImplOptions.NoInlining)]
     internal static void Register()
     {
-        foreach (CargoDef value in Registry.Defs)
+        foreach (CargoDef def in Registry.Defs)
         {
-            CargoDef def = value;
             string noun = def.Key.ToLowerInvariant();
             // The button is disabled, with the returned text as its reason, while the prefab is
             // missing or there is no local player; null enables it.
@@ -104,8 +103,8 @@ internal static class DebugSpawn
         item.SetScrapValue(value);
         // Sends the value to clients, and is skipped when there is no RoundManager.
         RoundManager.Instance?.SyncScrapValuesClientRpc(
-            new Unity.Netcode.NetworkObjectReference[1] { no },
-            new int[1] { value });
+            new Unity.Netcode.NetworkObjectReference[] { no },
+            new int[] { value });
         Carry.Tip($"Spawned a test {def.Name.ToLowerInvariant()} (${value}).", 2.5f);
         Plugin.Log.LogInfo($"HeavyScrap: debug spawn {item.itemProperties.itemName} ${value} at {at}");
         return item;

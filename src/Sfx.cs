@@ -19,9 +19,8 @@ internal static class Sfx
         AudioSource audioSource = c.GetComponent<AudioSource>();
         if (clip != null && audioSource != null)
         {
-            System.Collections.Generic.Dictionary<string, int> dictionary = Played;
             // Count starts at 1 for a name not yet played and is raised before the clip plays.
-            dictionary[word] = (dictionary.TryGetValue(word, out var value) ? value : 0) + 1;
+            Played[word] = (Played.TryGetValue(word, out var value) ? value : 0) + 1;
             audioSource.PlayOneShot(clip, volume);
             WalkieTalkie.TransmitOneShotAudio(audioSource, clip, volume);
         }
