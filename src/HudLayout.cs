@@ -50,7 +50,7 @@ internal static class HudLayout
             if (lineUp && gap < span) { group[root(b)] = root(a); }
         }
 
-        float best = float.MinValue, l = 0f, r = 0f, bot = 0f;
+        float best = float.MinValue, l = 0f, r = 0f, rowTop = 0f;
         HashSet<int> rows = new HashSet<int>();
         for (int i = 0; i < live.Count; i++)
         {
@@ -58,13 +58,13 @@ internal static class HudLayout
             if (!rows.Add(g)) { continue; }
             float rl = float.MaxValue, rr = float.MinValue, rt = float.MaxValue, rb = float.MinValue;
             for (int j = 0; j < live.Count; j++) { if (root(j) == g) { rl = Math.Min(rl, live[j].X0); rr = Math.Max(rr, live[j].X1); rt = Math.Min(rt, live[j].Y0); rb = Math.Max(rb, live[j].Y1); } }
-            if (rl <= cx && rr >= cx && rb > best) { best = rb; l = rl; r = rr; bot = rt; }        // lowest such row
+            if (rl <= cx && rr >= cx && rb > best) { best = rb; l = rl; r = rr; rowTop = rt; }        // lowest such row
         }
         // No row spans the centre, so the defaults stand.
         if (best == float.MinValue) { return; }                          // nothing of it on this screen
 
         // The row's top edge is used only when it lies in the lower half of the screen.
-        if (bot > h * 0.5f && bot < h) { top = bot; }
+        if (rowTop > h * 0.5f && rowTop < h) { top = rowTop; }
         float half = Math.Max(cx - l, r - cx);
         // Twice the wider half, kept within 15% to 90% of w: a row from 800 to 1100 on 1920 gives
         // half 160 and width 320.
