@@ -204,12 +204,12 @@ internal static class Carry
         {
             // Dragging alone: at least a carrier's share of the weight, and at least the slowdown
             // the solo speed setting asks for.
-            var along = before + (c.itemProperties.weight - 1f) / 2f;
-            var furthest = before / Mathf.Max(0.1f, Plugin.SoloSpeed.Value);
-            // Example: a weight of 1.6 and a current carryWeight of 1.2 give along = 1.5. With
-            // SoloSpeed 0.5, furthest = 2.4, so carryWeight becomes 2.4. The Max with 0.1 keeps a
+            var share = before + (c.itemProperties.weight - 1f) / 2f;
+            var slowed = before / Mathf.Max(0.1f, Plugin.SoloSpeed.Value);
+            // Example: a weight of 1.6 and a current carryWeight of 1.2 give share = 1.5. With
+            // SoloSpeed 0.5, slowed = 2.4, so carryWeight becomes 2.4. The Max with 0.1 keeps a
             // zero or negative setting from dividing by zero.
-            me.carryWeight = Mathf.Clamp(Mathf.Max(along, furthest), 1f, 10f);
+            me.carryWeight = Mathf.Clamp(Mathf.Max(share, slowed), 1f, 10f);
         }
         else me.carryWeight = Mathf.Clamp(me.carryWeight + (c.itemProperties.weight - 1f) / 2f, 1f, 10f);
         _addedWeight = me.carryWeight - before;
@@ -1120,7 +1120,7 @@ internal static class Carry
                     // Checks again that the cargo is still free and the player is still alive,
                     // controlled and in no other carriage.
                     if (Find(kv.Key) is { } c && !c.Carried
-                        && HeavyCargo.Player(kv.Value.Player) is { } dm && dm.isPlayerControlled && !dm.isPlayerDead
+                        && HeavyCargo.Player(kv.Value.Player) is { } dragger && dragger.isPlayerControlled && !dragger.isPlayerDead
                         && !Active.Values.Any(h => h.B.Idx == kv.Value.Player || h.F.Idx == kv.Value.Player))
                         StartCarry(c, kv.Value.Player, kv.Value.Player);
                 }
