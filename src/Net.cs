@@ -80,7 +80,7 @@ internal static class Net
         if (sor == null) { return -1; }
         if (clientId == NetworkManager.ServerClientId)
         {
-            return (int)(GameNetworkManager.Instance?.localPlayerController?.playerClientId ?? 0UL);
+            return LocalIdx;
         }
         return sor.ClientPlayerList != null && sor.ClientPlayerList.TryGetValue(clientId, out int p) ? p : -1;
     }
